@@ -500,10 +500,10 @@ namespace PerformantGrass
         // For a replayed patch the caller sees the value generated had before.
         static void Postfix(ref bool generated, bool __state)
         {
-            // Only a replayed patch gets the old value back; a patch built from scratch keeps
-            // whatever the game set. The flag is cleared every time so it can't leak into the next
-            // patch.
-            if (GrassCache.WasReplayed) generated = __state;
+            // A replayed patch, or a call that grew nothing (the patch was already there), gets the
+            // old value back; a patch built from scratch keeps whatever the game set. The flag is
+            // cleared every time so it can't leak into the next patch.
+            if (GrassCache.WasReplayed || !generated) generated = __state;
             GrassCache.WasReplayed = false;
         }
     }
