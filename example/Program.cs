@@ -79,13 +79,13 @@ public static class Host
                     ClutterSystem.pickedQuality = Enum.Parse<ClutterSystem.Quality>(words[1]);
                     ClutterSystem.instance?.ApplySettings();
                     break;
-                case "amount": ClutterSystem.instance.m_amountScale = Number(words[1]); break;
+                case "amount": ClutterSystem.instance?.m_amountScale = Number(words[1]); break;
                 case "reset": ClutterSystem.instance?.ResetGrass(new Vector3(Number(words[1]), 0f, Number(words[2])), Number(words[3])); break;
                 default: return $"{line}: unknown command";
             }
         }
         catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException
-            || e is System.Collections.Generic.KeyNotFoundException || e is NullReferenceException)
+            || e is System.Collections.Generic.KeyNotFoundException)
         {
             return $"{line}: {e.Message}";
         }

@@ -105,8 +105,6 @@ namespace UnityEngine
 
         public GameObject gameObject { get; internal set; }
 
-        public Transform transform => gameObject.transform;
-
         // Calls the message's method, public or not, where the component has one.
         internal void Send(string methodName) =>
             GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)
