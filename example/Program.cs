@@ -1,6 +1,7 @@
 // The host's part: loads the plug-in as BepInEx does, then plays the game from one command a line
 // on standard input and prints what each command grew.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using UnityEngine;
@@ -85,7 +86,7 @@ public static class Host
             }
         }
         catch (Exception e) when (e is FormatException || e is ArgumentException || e is IndexOutOfRangeException
-            || e is System.Collections.Generic.KeyNotFoundException)
+            || e is KeyNotFoundException)
         {
             return $"{line}: {e.Message}";
         }
@@ -94,9 +95,12 @@ public static class Host
             $"checksum {Checksum():F2}, far cut {FarCut():F1}";
     }
 
+    // Where a part's plants stand: each instance of an instanced part, or the loose part itself.
+    public static IEnumerable<Vector3> Plants(GameObject part) =>
+        part.GetComponent<InstanceRenderer>()?.Positions() ?? new[] { part.transform.position };
+
     // A sum over every grass position, instanced ones included.
-    public static double Checksum() => Parts().Sum(part =>
-        (part.GetComponent<InstanceRenderer>()?.Positions() ?? new[] { part.transform.position }).Sum(p => p.x + 2.0 * p.z));
+    public static double Checksum() => Parts().Sum(part => Plants(part).Sum(p => p.x + 2.0 * p.z));
 
     // The largest LOD far cut among instanced parts.
     public static float FarCut() => Parts().Select(part => part.GetComponent<InstanceRenderer>()?.m_lodMaxDistance ?? 0f).DefaultIfEmpty().Max();

@@ -30,7 +30,7 @@ public class PluginTests
     // Each grown patch's parts in order, with every plant's position.
     static Dictionary<Vector2Int, string> Grass() => ClutterSystem.instance.GrownParts().ToDictionary(patch => patch.Key,
         patch => string.Join(";", patch.Value.Select(part => part.name + part.transform.rotation
-            + string.Join(",", part.GetComponent<InstanceRenderer>()?.Positions() ?? new[] { part.transform.position }))));
+            + string.Join(",", Host.Plants(part)))));
 
     [Fact]
     public void LoadBindsTheSettingsAndPatchesTheClutterSystem()
