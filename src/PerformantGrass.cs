@@ -179,8 +179,8 @@ namespace PerformantGrass
         {
             if (patchData == null || PatchObjects == null) return;
 
-            List<GameObject> instanced = PatchObjects.GetValue(patchData) as List<GameObject>;
-            if (instanced == null) return;
+            List<GameObject> objects = PatchObjects.GetValue(patchData) as List<GameObject>;
+            if (objects == null) return;
 
             // Example: a configured 80 m over the game's 40 m gives a scale of 2; with 8 m patches
             // the far cut is capped at 80 - 4 = 76 m. Until the game's distance is known the scale
@@ -188,7 +188,7 @@ namespace PerformantGrass
             float scale = gameDistance > 0f ? system.m_distance / gameDistance : 1f;
             float farLimit = system.m_distance - system.m_grassPatchSize / 2f;
 
-            foreach (GameObject part in instanced)
+            foreach (GameObject part in objects)
             {
                 InstanceRenderer renderer = part != null ? part.GetComponent<InstanceRenderer>() : null;
                 if (renderer == null || !renderer.m_useLod) continue;
@@ -288,7 +288,7 @@ namespace PerformantGrass
 
             object patchData = AllocatePatch.Invoke(system, null);
             PatchCenter.SetValue(patchData, patch.Center);
-            List<GameObject> instanced = (List<GameObject>)PatchObjects.GetValue(patchData);
+            List<GameObject> objects = (List<GameObject>)PatchObjects.GetValue(patchData);
 
             // Keeps each part's far cut inside the drawn distance.
             float farLimit = system.m_distance - system.m_grassPatchSize / 2f;
@@ -309,13 +309,13 @@ namespace PerformantGrass
                     foreach (Matrix4x4 matrix in part.Matrices) renderer.AddInstance(matrix);
                 }
 
-                instanced.Add(instance);
+                objects.Add(instance);
             }
 
             foreach (LoosePart part in patch.Loose)
             {
                 if (part.Prefab == null) continue;
-                instanced.Add(UnityEngine.Object.Instantiate(part.Prefab, part.Position, part.Rotation, root.transform));
+                objects.Add(UnityEngine.Object.Instantiate(part.Prefab, part.Position, part.Rotation, root.transform));
             }
 
             // Moving the node to the end marks the patch as most recently used, so it is the last
@@ -337,8 +337,8 @@ namespace PerformantGrass
             // Menu mode isn't remembered.
             if (!PerformantGrass.Enabled.Value || !Ready || patchData == null || system.m_menuHack) return;
 
-            List<GameObject> instanced = PatchObjects.GetValue(patchData) as List<GameObject>;
-            if (instanced == null) return;
+            List<GameObject> objects = PatchObjects.GetValue(patchData) as List<GameObject>;
+            if (objects == null) return;
 
             var patch = new CachedPatch
             {
@@ -348,7 +348,7 @@ namespace PerformantGrass
                 AmountScale = system.m_amountScale
             };
 
-            foreach (GameObject part in instanced)
+            foreach (GameObject part in objects)
             {
                 if (part == null) continue;
 
