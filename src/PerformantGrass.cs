@@ -261,11 +261,10 @@ namespace PerformantGrass
             // changed while it is being enumerated.
             foreach (CachedPatch patch in cache.Values)
             {
-                Vector3 patchCenter = patch.Center;
                 // Square overlap test on x and z only. Example: an 8 m patch centered at x = 20
                 // spans 16 to 24, so a reset at x = 10 with radius 5 (5 to 15) leaves it alone.
-                if (patchCenter.x + halfPatch < center.x - radius || patchCenter.x - halfPatch > center.x + radius ||
-                    patchCenter.z + halfPatch < center.z - radius || patchCenter.z - halfPatch > center.z + radius) continue;
+                if (patch.Center.x + halfPatch < center.x - radius || patch.Center.x - halfPatch > center.x + radius ||
+                    patch.Center.z + halfPatch < center.z - radius || patch.Center.z - halfPatch > center.z + radius) continue;
                 dropped.Add(patch.Id);
             }
 
